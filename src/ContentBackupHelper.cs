@@ -20,7 +20,7 @@ namespace torvovio.Hg
         {
             var session = BackupSession.Create(settings.SessionId);
             var dumpParams = createDumpParams(settings, session);
-            var dumpEnv = new psa111dumpagent.PsaDumpEnv(dumpParams);
+            var dumpEnv = new psadump.PsaDumpEnv(dumpParams);
             putContentToRepository(settings.SourcePath, settings, session, dumpEnv);
         }
         private static void putContentToRepository(string sourcePath, BackupContentSettings settings, BackupSession session, psadump.PsaDumpEnv dumpEnv)
@@ -51,6 +51,7 @@ namespace torvovio.Hg
             {
                 type = new DatabaseTypeEntity(settings.DbServerType),
                 host = settings.DbServerHost,
+                port = settings.DbServerPort,
                 dbAdmin = new DbAdmin { name = settings.DbServerLogin, password = new Password(settings.DbServerPassword) }
             };
             var db = new Database(settings.DbName);
@@ -128,6 +129,10 @@ namespace torvovio.Hg
             var result = new RepositoryHelper(dumpEnv);
             result.Connect(dumpEnv.Params.m_repositoryUrl, dumpEnv.Params.m_repositoryLogin, dumpEnv.Params.m_repositoryPassword, settings.FtpPassiveMode);
             result.DoNotCompress = settings.DoNotCompress;
+            if (settings is BackupWebContentSettings)
+            {
+                result.Excludes = ((BackupWebContentSettings)settings).Excludes;
+            }
             if (settings.SplitSize != null)
             {
                 result.SplitSize = (long)settings.SplitSize;

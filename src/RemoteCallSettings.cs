@@ -176,7 +176,7 @@ namespace torvovio.Hg
 
     sealed class BackupDbContentSettings : BackupContentSettings
     {
-        protected override string repositoryPassword { get { return m_items["password"]; } }
+        protected override string repositoryPassword { get { return m_items["passwd"]; } }
 
         public string DbName { get { return m_items["name"]; } }
         public string DbServerLogin { get { return m_items["user"]; } }
