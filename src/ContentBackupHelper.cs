@@ -112,7 +112,7 @@ namespace torvovio.Hg
 
             UriBuilder repositorryUrlBuilder = new UriBuilder(settings.RepositoryUrl);
             result.m_repositoryLogin = repositorryUrlBuilder.UserName;
-            result.m_repositoryPassword = repositorryUrlBuilder.Password;
+            result.m_repositoryPassword = System.Web.HttpUtility.UrlDecode(repositorryUrlBuilder.Password);
 
             // Cleared so that the stored repository URL string carries no credentials.
             repositorryUrlBuilder.Password = null;

@@ -92,7 +92,7 @@ namespace torvovio.Hg
             get
             {
                 // The password is URL-encoded so reserved characters in it survive inside the URI.
-                // createDumpParams later reads it back out of this Uri.
+                // createDumpParams later reads it back out of this Uri and decodes it.
                 return new UriBuilder(m_items["workDir"]) { Password = System.Web.HttpUtility.UrlEncode(repositoryPassword) }.Uri;
             }
 

@@ -5,7 +5,6 @@ using System.Formats.Tar;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Web;
 using FluentFTP;
 
 namespace psadumpagent
@@ -37,14 +36,11 @@ namespace psadumpagent
         /// </summary>
         public ICollection<string> Excludes { get; set; }
 
-        /// <summary>
-        /// The password arrives URL-encoded, as it stood in the repository URL.
-        /// </summary>
         public void Connect(string url, string login, string password, bool passiveMode)
         {
             var uri = new Uri(url);
             m_repositoryPath = Uri.UnescapeDataString(uri.AbsolutePath).TrimEnd('/');
-            m_client = new FtpClient(uri.Host, login, HttpUtility.UrlDecode(password), uri.Port);
+            m_client = new FtpClient(uri.Host, login, password, uri.Port);
             m_client.Config.DataConnectionType = passiveMode ? FtpDataConnectionType.PASV : FtpDataConnectionType.PORT;
             m_client.Connect();
             m_env.Log("Connected to " + url + " as " + login + (passiveMode ? " in passive mode" : " in active mode"));
