@@ -110,14 +110,14 @@ namespace torvovio.Hg
             var result = new DumpParams();
             result.m_sessionPath = session.SessionDir;
 
-            UriBuilder repositorryUrlBuilder = new UriBuilder(settings.RepositoryUrl);
-            result.m_repositoryLogin = repositorryUrlBuilder.UserName;
-            result.m_repositoryPassword = System.Web.HttpUtility.UrlDecode(repositorryUrlBuilder.Password);
+            UriBuilder repositoryUrlBuilder = new UriBuilder(settings.RepositoryUrl);
+            result.m_repositoryLogin = repositoryUrlBuilder.UserName;
+            result.m_repositoryPassword = System.Web.HttpUtility.UrlDecode(repositoryUrlBuilder.Password);
 
             // Cleared so that the stored repository URL string carries no credentials.
-            repositorryUrlBuilder.Password = null;
-            repositorryUrlBuilder.UserName = null;
-            result.m_repositoryUrl = repositorryUrlBuilder.ToString();
+            repositoryUrlBuilder.Password = null;
+            repositoryUrlBuilder.UserName = null;
+            result.m_repositoryUrl = repositoryUrlBuilder.ToString();
 
             result.m_backupOwnerGuid = settings.OwnerGuid;
             result.m_verboseLevel = 5;

@@ -42,7 +42,7 @@ namespace torvovio.Hg
             {
 
                 string value = null;
-                // An item marked defined="false" (any case) stores null, which checkRequredItems
+                // An item marked defined="false" (any case) stores null, which checkRequiredItems
                 // treats as absent. An item without the defined attribute counts as defined.
                 if (!xn.GetAttribute("defined", ns).Equals(bool.FalseString, StringComparison.OrdinalIgnoreCase)) 
                 {
@@ -58,13 +58,13 @@ namespace torvovio.Hg
         /// </summary>
         protected virtual void validate()
         {
-            checkRequredItems("sessionId");
+            checkRequiredItems("sessionId");
         }
 
         /// <summary>
         /// Gathers every missing or empty item before throwing, so one message lists them all.
         /// </summary>
-        protected void checkRequredItems(params string[] items)
+        protected void checkRequiredItems(params string[] items)
         {
             List<string> absentItems = new List<string>();
             Array.ForEach(items, delegate(string i) { if (!m_items.ContainsKey(i) || string.IsNullOrEmpty(m_items[i])) { absentItems.Add(i); } });
@@ -127,7 +127,7 @@ namespace torvovio.Hg
         protected override void validate()
         {
             base.validate();
-            checkRequredItems("workDir", "destDir", "destFile", "passiveMode");
+            checkRequiredItems("workDir", "destDir", "destFile", "passiveMode");
             // The conversion is tried here so that a bad splitSize fails at load time rather than
             // in the SplitSize getter.
             if (m_items.ContainsKey("splitSize") && !string.IsNullOrEmpty(m_items["splitSize"]))
@@ -169,7 +169,7 @@ namespace torvovio.Hg
         protected override void validate()
         {
             base.validate();
-            checkRequredItems("directory", "passwd");
+            checkRequiredItems("directory", "passwd");
         }
 
     }
@@ -201,7 +201,7 @@ namespace torvovio.Hg
         protected override void validate()
         {
             base.validate();
-            checkRequredItems("name", "type", "user", "password", "host", "passwd");
+            checkRequiredItems("name", "type", "user", "password", "host", "passwd");
             // Checked as UInt16 so that values outside 0–65535 are rejected at load time. The
             // getter's cast relies on that range.
             if (m_items.ContainsKey("port") && !string.IsNullOrEmpty(m_items["port"]))
