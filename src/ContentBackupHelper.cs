@@ -20,10 +20,10 @@ namespace torvovio.Hg
         {
             var session = BackupSession.Create(settings.SessionId);
             var dumpParams = createDumpParams(settings, session);
-            var dumpEnv = new psadump.PsaDumpEnv(dumpParams);
+            var dumpEnv = new PsaDumpEnv(dumpParams);
             putContentToRepository(settings.SourcePath, settings, session, dumpEnv);
         }
-        private static void putContentToRepository(string sourcePath, BackupContentSettings settings, BackupSession session, psadump.PsaDumpEnv dumpEnv)
+        private static void putContentToRepository(string sourcePath, BackupContentSettings settings, BackupSession session, PsaDumpEnv dumpEnv)
         {
 
             // Pack returns a map from volume name to size. Each entry becomes one hash in the
@@ -56,14 +56,14 @@ namespace torvovio.Hg
             };
             var db = new Database(settings.DbName);
             var dumpParams = createDumpParams(settings, session);
-            var dumpEnv = new psadump.PsaDumpEnv(dumpParams);
+            var dumpEnv = new PsaDumpEnv(dumpParams);
             // The database is dumped to a temp file, which is then packed the same way a website
             // folder is. The finally block deletes it whether the dump or the upload failed.
-            string tmpFileName = psadumpagent.CommonEnv.GetTempFileName();
+            string tmpFileName = CommonEnv.GetTempFileName();
 
             try
             {
-                var provider = psadumpagent.DatabaseProviders.getDatabaseProvider(dbServer);
+                var provider = DatabaseProviders.getDatabaseProvider(dbServer);
                 provider.dumpToFile(dumpEnv, db, dbServer, null, dumpEnv.Params, tmpFileName);
                 putContentToRepository(tmpFileName, settings, session, dumpEnv);
             }
@@ -124,7 +124,7 @@ namespace torvovio.Hg
             return result;
         }
 
-        private static psadumpagent.RepositoryHelper createRepositoryHelper(BackupContentSettings settings, psadumpagent.DumpEnv dumpEnv)
+        private static RepositoryHelper createRepositoryHelper(BackupContentSettings settings, DumpEnv dumpEnv)
         {
             var result = new RepositoryHelper(dumpEnv);
             result.Connect(dumpEnv.Params.m_repositoryUrl, dumpEnv.Params.m_repositoryLogin, dumpEnv.Params.m_repositoryPassword, settings.FtpPassiveMode);
