@@ -93,10 +93,10 @@ namespace torvovio.Hg
                 {
                     Directory.CreateDirectory(Path.Combine(CommonEnv.RootDir, @"PMM"));
                 }
-                Directory.CreateDirectory(Path.Combine(CommonEnv.RootDir, @"PMM\sessions"));
+                Directory.CreateDirectory(sessionsDir);
             }
 
-            return Path.Combine(Path.Combine(CommonEnv.RootDir, @"PMM\sessions"), sessionId);
+            return Path.Combine(sessionsDir, sessionId);
         }
 
         private static void validateSessionId(string sessionId)
